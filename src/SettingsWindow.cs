@@ -368,7 +368,7 @@ namespace FarmHand
                 bool on = get();
                 float boxSize = RowH - 12f;
                 box.texture = PanelArt.Box(boxSize, Unit, on);
-                dot.texture = PanelArt.Circle(10f, Unit, sun: true);
+                dot.texture = PanelArt.Circle(10f, Unit, on: true);
                 dot.gameObject.SetActive(on);
             });
         }
@@ -496,13 +496,37 @@ namespace FarmHand
             _sync.Add(delegate
             {
                 track.texture = PanelArt.Track(trackW, 10f, Unit);
-                handleImage.texture = PanelArt.Circle(RowH - 12f, Unit);
+                handleImage.texture = PanelArt.Circle(RowH - 12f, Unit, on: false);
                 // This pulls in changes made elsewhere, such as a reset or a key and wheel
                 // shortcut, without firing onValueChanged. Otherwise the new value would be
                 // written straight back.
                 if (!Mathf.Approximately(slider.value, get()))
                     slider.SetValueWithoutNotify(get());
             });
+        }
+    }
+}
+
+namespace FarmHand
+{
+    // The ESC menu's "Farm Settings" button, which opens the settings window. It is added to the
+    // menu's dialog the first time the menu shows, and its label follows the language at each show.
+    [HarmonyLib.HarmonyPatch(typeof(Menu), "Show")]
+    internal static class MenuButtonPatch
+    {
+        private static TextMeshProUGUI _label;
+
+        private static void Postfix(Menu __instance)
+        {
+            if (_label == null && GameFont.TryFind())
+            {
+                var bg = UiKit.Raw("FarmSettings", __instance.m_menuDialog, 0f, 0f, 240f, 40f);
+                bg.texture = PanelArt.Button(240f, 40f, 1f, false);
+                UiKit.Clickable(bg, SettingsWindow.Open, new Color(0.9f, 0.9f, 0.9f), Color.white);
+                _label = UiKit.Text("Label", bg.transform, 0f, 0f, 240f, 40f, 18f, TextAlignmentOptions.Center,
+                    new Color(0.92f, 0.87f, 0.78f));
+            }
+            if (_label != null) _label.text = Lang.BoldHangul(Lang.T("menu_button"));
         }
     }
 }
