@@ -183,7 +183,9 @@ namespace GameHost
                     : view == null || !view.IsValid() ? "ghost"
                     : plant == null ? ""
                     : plant.GetStatus() == Plant.Status.Healthy ? "growing" : "not growing: " + plant.GetStatus();
-                Print($"{root.name} {Flat(root.position)} {state}{(renderers.Any(r => r.HasPropertyBlock()) ? " tinted" : "")}");
+                float yaw = root.eulerAngles.y;
+                Print($"{root.name} {Flat(root.position)} {state}{(yaw > 0.1f && yaw < 359.9f ? $" turned {yaw:0.#}°" : "")}"
+                    + (renderers.Any(r => r.HasPropertyBlock()) ? " tinted" : ""));
             }
         }
     }

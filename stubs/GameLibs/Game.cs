@@ -326,7 +326,7 @@ public class Player : Humanoid
     /// The nearest thing under the aim, looking down from eye height.
     public GameObject GetHoverObject()
     {
-        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "item");
+        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid");
         return Physics.Raycast(m_aimPoint + Vector3.up * 1.8f, Vector3.down, out RaycastHit hit, 10f, mask) ? hit.collider.gameObject : null;
     }
 
@@ -780,7 +780,7 @@ internal static class Prefabs
 
     private static Pickable Crop(string name, ItemDrop item, int amount, float respawnMinutes)
     {
-        var go = New(name, "item", new Vector3(0.4f, 0.4f, 0.4f));
+        var go = New(name, "piece_nonsolid", new Vector3(0.4f, 0.4f, 0.4f));
         var pickable = go.AddComponent<Pickable>();
         pickable.m_itemPrefab = item.gameObject;
         pickable.m_amount = amount;

@@ -656,8 +656,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> Layers = new Dictionary<string, int>
         {
-            { "Default", 0 }, { "UI", 5 }, { "character", 9 }, { "piece", 10 }, { "terrain", 11 }, { "item", 12 },
-            { "ghost", 13 }, { "static_solid", 15 }, { "piece_nonsolid", 16 }, { "Default_small", 20 }
+            { "Default", 0 }, { "piece", 10 }, { "ghost", 13 }, { "static_solid", 15 }, { "piece_nonsolid", 16 }, { "Default_small", 20 }
         };
 
         public static int NameToLayer(string name) => Layers.TryGetValue(name, out int layer) ? layer : -1;
