@@ -509,8 +509,8 @@ namespace FarmHand
 
 namespace FarmHand
 {
-    // The ESC menu's "Farm Settings" button, which opens the settings window. It is added to the
-    // menu's dialog the first time the menu shows, and its label follows the language at each show.
+    // The ESC menu's "Farm Settings" button, which puts the settings window in the menu's place. It is
+    // added to the menu's dialog the first time the menu shows, and its label follows the language.
     [HarmonyLib.HarmonyPatch(typeof(Menu), "Show")]
     internal static class MenuButtonPatch
     {
@@ -522,7 +522,8 @@ namespace FarmHand
             {
                 var bg = UiKit.Raw("FarmSettings", __instance.m_menuDialog, 0f, 0f, 240f, 40f);
                 bg.texture = PanelArt.Button(240f, 40f, 1f, false);
-                UiKit.Clickable(bg, SettingsWindow.Open, new Color(0.9f, 0.9f, 0.9f), Color.white);
+                Menu menu = __instance;
+                UiKit.Clickable(bg, delegate { menu.Hide(); SettingsWindow.Open(); }, new Color(0.9f, 0.9f, 0.9f), Color.white);
                 _label = UiKit.Text("Label", bg.transform, 0f, 0f, 240f, 40f, 18f, TextAlignmentOptions.Center,
                     new Color(0.92f, 0.87f, 0.78f));
             }

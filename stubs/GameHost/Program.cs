@@ -166,7 +166,7 @@ namespace GameHost
             Print("items: " + string.Join(", ", player.GetInventory().GetAllItems().Select(Item)));
             Print($"hands: right {player.RightItem?.m_dropPrefab.name ?? "-"}, left {player.LeftItem?.m_dropPrefab.name ?? "-"}");
             Print(string.Format(CultureInfo.InvariantCulture, "stamina: {0:0.#}/{1:0.#}", player.m_stamina, player.m_maxStamina));
-            Print("skills: " + string.Join(", ", player.m_skills.Select(s => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.#}", s.Key, s.Value))));
+            Print(("skills: " + string.Join(", ", player.m_skills.Select(s => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.#}", s.Key, s.Value)))).TrimEnd());
         }
 
         /// The world's visible objects within 50 m of the player, and what state they are in.

@@ -54,7 +54,8 @@ public class SettingsTests
     [Fact]
     public void KeysAndEscDontReachFarmModeWhileTheWindowIsOpen()
     {
-        string output = Host.Run("give Cultivator\npress F6\npress Tab\npress Escape\nclick Farm Settings\npress F6\npress Escape\npress Tab\nscreen\n");
+        // The inventory lets Esc open the menu in farm mode; with it closed, the window stands alone.
+        string output = Host.Run("give Cultivator\npress F6\npress Tab\npress Escape\nclick Farm Settings\npress Tab\npress F6\npress Escape\nscreen\n");
         Assert.DoesNotContain("[Center] Farm mode OFF", output);
         Assert.Contains("[F6] Farm mode OFF", output.Split("> screen\n")[1]);
     }
