@@ -107,7 +107,6 @@ namespace BepInEx.Configuration
     {
         readonly string _path;
         readonly BepInPlugin _owner;
-        readonly object _lock = new object();
         readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         // Values read from the file that no Bind has claimed yet, in file order; Save writes them back.
         readonly List<(string Section, string Key, string Value)> _unbound = new List<(string, string, string)>();
@@ -126,50 +125,43 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!ConfigText.Supports(typeof(T))) throw new ArgumentException($"Config type {typeof(T).Name} is not supported");
-            lock (_lock)
+            var old = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
+            if (old != null)
+                return old as ConfigEntry<T> ?? throw new InvalidOperationException($"[{section}] {key} is already bound as {old.SettingType.Name}");
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            _entries.Add(entry);
+            int i = _unbound.FindIndex(u => u.Section == section && u.Key == key);
+            if (i >= 0)
             {
-                var old = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
-                if (old != null)
-                    return old as ConfigEntry<T> ?? throw new InvalidOperationException($"[{section}] {key} is already bound as {old.SettingType.Name}");
-                var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-                _entries.Add(entry);
-                int i = _unbound.FindIndex(u => u.Section == section && u.Key == key);
-                if (i >= 0)
-                {
-                    if (ConfigText.TryRead(_unbound[i].Value, typeof(T), out var value)) entry.Load((T)value);
-                    _unbound.RemoveAt(i);
-                }
-                if (SaveOnConfigSet) Save();
-                return entry;
+                if (ConfigText.TryRead(_unbound[i].Value, typeof(T), out var value)) entry.Load((T)value);
+                _unbound.RemoveAt(i);
             }
+            if (SaveOnConfigSet) Save();
+            return entry;
         }
 
         public void Save()
         {
-            lock (_lock)
+            var text = new StringBuilder();
+            if (_owner != null)
+                text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}").AppendLine($"## Plugin GUID: {_owner.GUID}");
+            foreach (var section in _entries.Select(e => e.Section).Concat(_unbound.Select(u => u.Section)).Distinct())
             {
-                var text = new StringBuilder();
-                if (_owner != null)
-                    text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}").AppendLine($"## Plugin GUID: {_owner.GUID}");
-                foreach (var section in _entries.Select(e => e.Section).Concat(_unbound.Select(u => u.Section)).Distinct())
+                text.AppendLine().AppendLine($"[{section}]");
+                foreach (var entry in _entries.Where(e => e.Section == section))
                 {
-                    text.AppendLine().AppendLine($"[{section}]");
-                    foreach (var entry in _entries.Where(e => e.Section == section))
-                    {
-                        text.AppendLine();
-                        if (entry.Description.Description.Length > 0)
-                            text.AppendLine("## " + entry.Description.Description.Replace("\r", "").Replace("\n", "\n## "));
-                        text.AppendLine($"# Setting type: {entry.SettingType.Name}").AppendLine($"# Default value: {ConfigText.Write(entry.DefaultValue)}");
-                        if (entry.Description.AcceptableValues != null) text.AppendLine(entry.Description.AcceptableValues.ToDescriptionString());
-                        text.AppendLine($"{entry.Key} = {entry.GetSerializedValue()}");
-                    }
-                    foreach (var u in _unbound.Where(u => u.Section == section)) text.AppendLine().AppendLine($"{u.Key} = {u.Value}");
+                    text.AppendLine();
+                    if (entry.Description.Description.Length > 0)
+                        text.AppendLine("## " + entry.Description.Description.Replace("\r", "").Replace("\n", "\n## "));
+                    text.AppendLine($"# Setting type: {entry.SettingType.Name}").AppendLine($"# Default value: {ConfigText.Write(entry.DefaultValue)}");
+                    if (entry.Description.AcceptableValues != null) text.AppendLine(entry.Description.AcceptableValues.ToDescriptionString());
+                    text.AppendLine($"{entry.Key} = {entry.GetSerializedValue()}");
                 }
-                var dir = Path.GetDirectoryName(_path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(_path, text.ToString());
+                foreach (var u in _unbound.Where(u => u.Section == section)) text.AppendLine().AppendLine($"{u.Key} = {u.Value}");
             }
+            var dir = Path.GetDirectoryName(_path);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            File.WriteAllText(_path, text.ToString());
         }
 
         void Read()
@@ -205,7 +197,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue is greater than maxValue");
             (MinValue, MaxValue) = (minValue, maxValue);
         }
         public T MinValue { get; }
@@ -229,8 +220,6 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => ConfigText.Write(BoxedValue);
-        /// <summary>Text that does not parse as SettingType leaves the value as it is.</summary>
-        public void SetSerializedValue(string value) { if (ConfigText.TryRead(value, SettingType, out var parsed)) BoxedValue = parsed; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -290,9 +279,6 @@ namespace BepInEx.Configuration
     // Value <-> text for the .cfg file, in the invariant culture.
     static class ConfigText
     {
-        // string, bool, numbers and enums are all IConvertible.
-        public static bool Supports(Type type) => type == typeof(KeyboardShortcut) || typeof(IConvertible).IsAssignableFrom(type);
-
         public static string Write(object value) => value switch
         {
             null => "",

@@ -273,7 +273,7 @@ public class Humanoid : MonoBehaviour
 
 public class Player : Humanoid
 {
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild }
     private enum PlacementStatus { Valid, Invalid, NeedCultivated, WrongBiome, MoreSpace }
 
     public static Player m_localPlayer;

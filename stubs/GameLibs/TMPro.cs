@@ -6,9 +6,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516 }
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514, Right = 516 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     public class TMP_FontAsset : ScriptableObject
     {

@@ -1,14 +1,12 @@
 // Stand-in for Unity's UI (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events and the
 // Canvas of the UI module), written from FarmHand's calls: canvases, images, buttons, sliders, drag
 // events. Nothing is drawn; the start reads the widgets and presses them.
-using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
@@ -72,7 +70,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Automatic = 3 }
+        public enum Mode { None = 0 }
         public Mode mode;
     }
 
@@ -91,7 +89,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight }
         public class SliderEvent : UnityEvent<float> { }
 
         private float _value;
@@ -126,8 +124,8 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution;
         public ScreenMatchMode screenMatchMode;

@@ -59,7 +59,7 @@ namespace UnityEngine
     }
 
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, NotEditable = 8, HideAndDontSave = 61 }
 
     public static class Resources
     {
@@ -119,7 +119,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -161,7 +160,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -175,18 +173,16 @@ namespace UnityEngine
         internal List<Transform> children = new List<Transform>();
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
 
         internal void CopyPlace(Transform old)
         {
-            localPosition = old.localPosition; localRotation = old.localRotation; localScale = old.localScale;
+            localPosition = old.localPosition; localRotation = old.localRotation;
             parentRef = old.parentRef; children = old.children;
             if (parentRef != null) parentRef.children[parentRef.children.IndexOf(old)] = this;
             foreach (Transform c in children) c.parentRef = this;
         }
 
         public Transform parent { get => parentRef; set => SetParent(value, true); }
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
         public Vector3 position
@@ -201,9 +197,7 @@ namespace UnityEngine
             set => localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -362,7 +356,7 @@ namespace UnityEngine
             map[source] = copy;
             map[source.transform] = copy.transform;
             Transform t = copy.transform, s = source.transform;
-            t.localPosition = s.localPosition; t.localRotation = s.localRotation; t.localScale = s.localScale;
+            t.localPosition = s.localPosition; t.localRotation = s.localRotation;
             foreach (var c in source.components.Skip(1))
             {
                 var cc = (Component)c.ShallowCopy();
@@ -409,14 +403,9 @@ namespace UnityEngine
         private static double _time;
         public static float time => (float)_time;
         public static float unscaledTime => (float)_time;
-        public static float deltaTime { get; private set; }
         public static int frameCount { get; internal set; }
 
-        internal static void Advance(float dt)
-        {
-            deltaTime = dt;
-            _time += dt;
-        }
+        internal static void Advance(float dt) => _time += dt;
     }
 
     public static class Input
@@ -456,7 +445,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, JoystickButton7 = 337
     }
 
-    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Used = 12 }
+    public enum EventType { KeyDown = 4, Repaint = 7, Used = 12 }
 
     public class Event
     {
@@ -473,10 +462,7 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public override string ToString() => $"({x:0.0}, {y:0.0})";
     }
@@ -543,7 +529,6 @@ namespace UnityEngine
 
         /// Turned about z, then x, then y, as Unity does.
         public static Quaternion Euler(float x, float y, float z) => Axis(y, Vector3.up) * Axis(x, Vector3.right) * Axis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public Vector3 eulerAngles
         {
@@ -801,7 +786,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply(bool updateMipmaps) { }
     }
 }
