@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FarmHand
 {
@@ -85,17 +84,9 @@ namespace FarmHand
         bool Build()
         {
             if (!GameFont.TryFind()) return false;
-            _canvasObject = new GameObject("FarmHandHud");
-            _canvasObject.transform.SetParent(transform, false);
-            var canvas = _canvasObject.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Below the settings window (1000).
-            canvas.sortingOrder = 900;
-            var scaler = _canvasObject.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-            scaler.matchWidthOrHeight = 1f;
+            var canvas = UiKit.Canvas("FarmHandHud", transform, 900);
+            _canvasObject = canvas.gameObject;
 
             // The bar hangs from the top centre of the screen.
             var bar = UiKit.Rect("Bar", _canvasObject.transform);

@@ -124,22 +124,11 @@ namespace FarmHand
             if (!GameFont.TryFind()) return false;
             try
             {
-                _canvasObject = new GameObject("FarmHandSettings");
-                _canvasObject.transform.SetParent(transform, false);
-                _canvas = _canvasObject.AddComponent<Canvas>();
-                _canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-                _canvas.pixelPerfect = true;
                 // A high sorting order draws this overlay above overlay canvases that use a lower
-                // order.
-                _canvas.sortingOrder = 1000;
-                var scaler = _canvasObject.AddComponent<CanvasScaler>();
-                scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-                scaler.referenceResolution = new Vector2(1920f, 1080f);
-                scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-                // Scaling follows screen height only. At 1440 pixels high the scale factor is 1440
-                // / 1080 = 1.33, and the 720-unit window stays two thirds of the screen height.
-                scaler.matchWidthOrHeight = 1f;
-                _canvasObject.AddComponent<GraphicRaycaster>();
+                // order. At 1440 pixels high the scale factor is 1440 / 1080 = 1.33, and the 720-unit
+                // window stays two thirds of the screen height.
+                _canvas = UiKit.Canvas("FarmHandSettings", transform, 1000);
+                _canvasObject = _canvas.gameObject;
 
                 _panel = UiKit.Rect("Window", _canvasObject.transform);
                 _panel.anchorMin = _panel.anchorMax = _panel.pivot = new Vector2(0.5f, 0.5f);

@@ -63,7 +63,6 @@ namespace BepInEx.Bootstrap
             {
                 var meta = type.GetCustomAttribute<BepInPlugin>(false);
                 if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type) || meta == null) continue;
-                if (PluginInfos.ContainsKey(meta.GUID)) { log.LogWarning($"Skipping {type.FullName}: GUID {meta.GUID} is already loaded"); continue; }
                 found.Add((type, PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta }));
             }
 
@@ -126,8 +125,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var old = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (old != null)
-                return old as ConfigEntry<T> ?? throw new InvalidOperationException($"[{section}] {key} is already bound as {old.SettingType.Name}");
+            if (old != null) return (ConfigEntry<T>)old;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             _entries.Add(entry);
             int i = _unbound.FindIndex(u => u.Section == section && u.Key == key);

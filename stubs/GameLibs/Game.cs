@@ -97,8 +97,11 @@ public class Heightmap : MonoBehaviour
         (point.x - centre.x) * (point.x - centre.x) + (point.z - centre.z) * (point.z - centre.z) <= radius * radius;
 
     /// Meadows, unless a later area says otherwise.
-    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) =>
-        m_biomes.LastOrDefault(a => Within(point, a.centre, a.radius)).biome is var b && b != Biome.None ? b : Biome.Meadows;
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        var areas = m_biomes.Where(a => Within(point, a.centre, a.radius)).ToList();
+        return areas.Count > 0 ? areas[areas.Count - 1].biome : Biome.Meadows;
+    }
 
     public bool IsCultivated(Vector3 worldPos) => m_cultivated.Any(a => Within(worldPos, a.centre, a.radius));
     public void SetBiome(Biome biome, Vector3 centre, float radius) => m_biomes.Add((biome, centre, radius));
@@ -190,17 +193,18 @@ public class Inventory
     public void AddItem(GameObject prefab, int amount)
     {
         var data = prefab.GetComponent<ItemDrop>().m_itemData;
-        var stack = data.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material
-            ? m_inventory.FirstOrDefault(i => i.m_shared.m_name == data.m_shared.m_name) : null;
-        if (stack != null) { stack.m_stack += amount; return; }
-        for (int n = data.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material ? 1 : amount; n > 0; n--)
-        {
-            var item = data.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material ? amount : 1;
-            item.m_durability = item.m_shared.m_maxDurability;
-            m_inventory.Add(item);
-        }
+        bool material = data.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material;
+        var stack = material ? m_inventory.FirstOrDefault(i => i.m_shared.m_name == data.m_shared.m_name) : null;
+        if (stack != null) stack.m_stack += amount;
+        else
+            for (int n = material ? 1 : amount; n > 0; n--)
+            {
+                var item = data.Clone();
+                item.m_dropPrefab = prefab;
+                item.m_stack = material ? amount : 1;
+                item.m_durability = item.m_shared.m_maxDurability;
+                m_inventory.Add(item);
+            }
     }
 
     public void RemoveItem(string name, int amount)

@@ -102,15 +102,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform))
-            {
-                // UI objects swap their Transform for a RectTransform, keeping their place.
-                var old = transform;
-                var rect = new RectTransform { gameObject = this };
-                rect.CopyPlace(old);
-                components[0] = rect;
-                return rect;
-            }
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (c is MonoBehaviour b) Engine.Register(b);
@@ -173,14 +164,6 @@ namespace UnityEngine
         internal List<Transform> children = new List<Transform>();
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
-
-        internal void CopyPlace(Transform old)
-        {
-            localPosition = old.localPosition; localRotation = old.localRotation;
-            parentRef = old.parentRef; children = old.children;
-            if (parentRef != null) parentRef.children[parentRef.children.IndexOf(old)] = this;
-            foreach (Transform c in children) c.parentRef = this;
-        }
 
         public Transform parent { get => parentRef; set => SetParent(value, true); }
         public Transform GetChild(int index) => children[index];
@@ -387,13 +370,6 @@ namespace UnityEngine
             {
                 object v = f.GetValue(c);
                 if (v is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(c, mapped);
-                else if (v is Object[] array && array.Any(e => e != null && map.ContainsKey(e)))
-                {
-                    var copy = (Object[])array.Clone();
-                    for (int i = 0; i < copy.Length; i++)
-                        if (copy[i] != null && map.TryGetValue(copy[i], out var m)) copy[i] = m;
-                    f.SetValue(c, copy);
-                }
             }
         }
     }
