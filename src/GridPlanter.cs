@@ -540,9 +540,9 @@ namespace FarmHand
                 for (int i = 1; i < Cells.Count; i++)
                 {
                     if (!Cells[i].Ok) continue;
-                    // With reserve 1, a requirement of 1 needs 2 in the inventory, so this loop
-                    // stops while one seed's worth is still left.
-                    if (!freeBuild && !HaveSeeds(player, piece, 1, out missing)) break;
+                    // The game has already taken the first tile's seeds, so each extra tile
+                    // needs only its own requirement.
+                    if (!freeBuild && !HaveSeeds(player, piece, 0, out missing)) break;
 
                     float stamina = BuildStamina != null ? (float)BuildStamina.Invoke(player, null) : 0f;
                     // A missing GetBuildStamina gives 0, so only the 0.1 margin is needed.

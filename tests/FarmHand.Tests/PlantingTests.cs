@@ -87,11 +87,11 @@ public class PlantingTests
     }
 
     [Fact]
-    public void ShortOfSeedsItPlantsWhatItCanAndKeepsOneBack()
+    public void ShortOfSeedsItPlantsWhatItCan()
     {
         string output = Host.Run(Ready.Replace("CarrotSeeds 20", "CarrotSeeds 5") + "place\ninv\n");
-        Assert.Contains("[TopLeft] Planted 4 - not enough Carrot seeds", output);
-        Assert.Contains("items: Cultivator (196/200), CarrotSeeds\n", output);
+        Assert.Contains("[TopLeft] Planted 5 - not enough Carrot seeds", output);
+        Assert.Contains("items: Cultivator (195/200)\n", output);
     }
 
     [Fact]
