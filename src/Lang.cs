@@ -151,7 +151,7 @@ namespace FarmHand
         /// Starts 10 seconds in the past so the first read of IsKorean always calls ReadKorean,
         /// even at unscaledTime 0.
         /// </summary>
-        static float _korenCheckedAt = -10f;
+        static float _koreanCheckedAt = -10f;
 
         // Wraps each run of Hangul in <b> tags; a '<' is written so it isn't read as a tag.
         public static string BoldHangul(string text)
@@ -207,9 +207,9 @@ namespace FarmHand
             {
                 // Within a second of the last check, the cached value is returned without touching
                 // the config or Localization.
-                if (Time.unscaledTime - _korenCheckedAt < 1f)
+                if (Time.unscaledTime - _koreanCheckedAt < 1f)
                     return _korean;
-                _korenCheckedAt = Time.unscaledTime;
+                _koreanCheckedAt = Time.unscaledTime;
                 _korean = ReadKorean;
                 return _korean;
             }
@@ -239,7 +239,7 @@ namespace FarmHand
         }
 
         /// <summary>
-        /// Last value from ReadKorean; it is only current together with _korenCheckedAt.
+        /// Last value from ReadKorean; it is only current together with _koreanCheckedAt.
         /// </summary>
         static bool _korean;
 
