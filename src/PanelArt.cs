@@ -46,7 +46,7 @@ internal static class PanelArt
                 // depends on the flip and the shape does not.
                 float sd = RoundedBox(px, py, w, h, radius);
 
-                /// Nothing may show through the rounded corners at all, not even a faint square.
+                // Nothing may show through the rounded corners at all, not even a faint square.
                 if (sd > 0.5f)
                 {
                     pixels[y * w + x] = Color.clear;
@@ -66,8 +66,8 @@ internal static class PanelArt
                 float corner = Mathf.Lerp(0.72f, 1f, f * f * (3f - 2f * f));
                 fill = new Color(fill.r * corner, fill.g * corner, fill.b * corner, fill.a);
 
-                /// From the edge inward: the dark outer line, the gold bevel, the dark inner line,
-                /// and then the fill - each change a hard one-pixel step.
+                // From the edge inward: the dark outer line, the gold bevel, the dark inner line,
+                // and then the fill - each change a hard one-pixel step.
                 var c = Color.Lerp(OuterLine, Color.Lerp(GoldTop, GoldBottom, v), Band(dist - outer));
                 c = Color.Lerp(c, InnerLine, Band(dist - outer - border));
                 c = Color.Lerp(c, fill, Band(dist - outer - border - inner));
@@ -243,7 +243,7 @@ internal static class PanelArt
         // Clamp stops bilinear sampling from pulling in pixels from the opposite edge, which would
         // tint the rims.
         var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-        /// Never saved and never unloaded with unused assets: the cache keeps hold of it.
+        // Never saved and never unloaded with unused assets: the cache keeps hold of it.
         t.hideFlags = HideFlags.HideAndDontSave | HideFlags.NotEditable;
         return t;
     }
