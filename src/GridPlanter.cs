@@ -433,13 +433,13 @@ namespace FarmHand
             }
         }
 
+        private static GameObject _cloneHolder;
+
         /// <summary>
         /// A stripped copy of the real ghost: all MonoBehaviours, colliders and
         /// rigidbodies are removed so the copy only shows. The renderers stay for
         /// tinting.
         /// </summary>
-        private static GameObject _cloneHolder;
-
         private static GameObject CloneGhost(GameObject ghost)
         {
             // The holder is inactive, so a copy made under it does not run Awake or OnEnable
@@ -679,7 +679,7 @@ namespace FarmHand
         private static readonly AccessTools.FieldRef<Player, int> PlaceRotation =
             AccessTools.FieldRefAccess<Player, int>("m_placeRotation");
 
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             // A method that is not found is simply not patched.
             var placePiece = AccessTools.Method(typeof(Player), "PlacePiece");
