@@ -18,7 +18,7 @@ namespace FarmHand
         /// <summary>
         /// BodyW is the width minus padding on both sides: 600 - 2 * 18 = 564.
         /// </summary>
-        const float ContentTop = 118f, BodyW = Width - 36f;
+        const float ContentTop = 118f, BodyW = Width - 2f * Pad;
 
         static readonly Color Gold = new Color(1f, 0.72f, 0.33f);
         static readonly Color GoldDim = new Color(0.8f, 0.6f, 0.34f);
