@@ -287,8 +287,7 @@ namespace FarmHand
                     var lods = lodGroup.GetLODs();
                     for (var i = 0; i < lods.Length; i++)
                     {
-                        var renderers = lods[i].renderers?.Select(x => x == rootRenderer ? newRenderer : x).ToArray();
-                        lods[i].renderers = renderers;
+                        lods[i].renderers = lods[i].renderers?.Select(x => x == rootRenderer ? newRenderer : x).ToArray();
                     }
                     lodGroup.SetLODs(lods);
                 }
