@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace FarmHand
 {
-    // Hotkey-toggled cultivator mode: equips the cultivator and enables the grid planting helpers.
+    // Hotkey-toggled farm mode: equips the cultivator and enables the grid planting helpers.
     internal class FarmMode : MonoBehaviour
     {
         /// <summary>
@@ -26,7 +26,7 @@ namespace FarmHand
         {
             Player player = Player.m_localPlayer;
 
-            // Cultivator mode ends when the player dies or logs out, or the plugin is disabled.
+            // Farm mode ends when the player dies or logs out, or the plugin is disabled.
             if (On && (player == null || player.IsDead() || !Plugin.Enabled.Value))
             {
                 // Quiet exit shows no message but still hides ghosts and, if the player exists,
@@ -239,7 +239,7 @@ namespace FarmHand
         }
     }
 
-    // Scales the build stamina cost while the cultivator is used in cultivator mode.
+    // Scales the build stamina cost while the cultivator is used in farm mode.
     [HarmonyPatch]
     internal static class BuildStaminaPatch
     {
@@ -255,7 +255,7 @@ namespace FarmHand
 
         private static void Postfix(Player __instance, ref float __result)
         {
-            // Only the local player's cost changes, and only in cultivator mode.
+            // Only the local player's cost changes, and only in farm mode.
             if (!FarmMode.On || __instance != Player.m_localPlayer || !Plugin.Enabled.Value)
                 return;
 
@@ -298,7 +298,7 @@ namespace FarmHand
         }
     }
 
-    // Esc first leaves cultivator mode; the menu opens only on the next press.
+    // Esc first leaves farm mode; the menu opens only on the next press.
     [HarmonyPatch(typeof(Menu), "Update")]
     internal static class EscExitsFarmModePatch
     {
