@@ -1,10 +1,6 @@
-using System;
 using System.Linq;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace FarmHand
 {
