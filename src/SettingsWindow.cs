@@ -494,10 +494,7 @@ namespace FarmHand
             });
         }
     }
-}
 
-namespace FarmHand
-{
     // The ESC menu's "Farm Settings" button, which puts the settings window in the menu's place. It is
     // added to the menu's dialog the first time the menu shows, and its label follows the language.
     [HarmonyLib.HarmonyPatch(typeof(Menu), "Show")]
@@ -511,8 +508,7 @@ namespace FarmHand
             {
                 var bg = UiKit.Raw("FarmSettings", __instance.m_menuDialog, 0f, 0f, 240f, 40f);
                 bg.texture = PanelArt.Button(240f, 40f, 1f, false);
-                Menu menu = __instance;
-                UiKit.Clickable(bg, delegate { menu.Hide(); SettingsWindow.Open(); }, new Color(0.9f, 0.9f, 0.9f), Color.white);
+                UiKit.Clickable(bg, delegate { __instance.Hide(); SettingsWindow.Open(); }, new Color(0.9f, 0.9f, 0.9f), Color.white);
                 _label = UiKit.Text("Label", bg.transform, 0f, 0f, 240f, 40f, 18f, TextAlignmentOptions.Center,
                     new Color(0.92f, 0.87f, 0.78f));
             }
